@@ -1,0 +1,6 @@
+namespace DorveRia.Core.Link;
+
+/// <summary>
+/// How a Hello went.
+/// </summary>
+public enum HelloResult { Accepted, Busy, Refused, OldVersion, NoAnswer, GaveUp }
