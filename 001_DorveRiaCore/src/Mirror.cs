@@ -618,8 +618,8 @@ public sealed class Mirror : IAsyncDisposable
         // Copies the view once so one request uses one size. The frame rate is fixed at 30, and
         // the bitrate is the current adapted one, not the target.
         var view = _view;
-        _capture.Start(new CaptureRequest(_settings.Display, view.Width, view.Height, FrameRate: 30, Bitrate: _bitrate,
-            CaptureSound: _settings.Sound, ShowCursor: _settings.ShowCursor));
+        _capture.Start(new CaptureRequest(_settings.Display, view.Width, view.Height, Fps: 30, Bitrate: _bitrate,
+            Sound: _settings.Sound, ShowCursor: _settings.ShowCursor));
     }
 
     /// <summary>Say once a second what the person can most usefully know: how it goes, and what is missing.</summary>

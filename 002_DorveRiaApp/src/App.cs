@@ -11,6 +11,7 @@ using DorveRia.Core.App;
 using DorveRia.Core.Input;
 using DorveRia.Core.Link;
 using DorveRia.Core.Video;
+using DorveRia.Platform;
 
 namespace DorveRia.App;
 

@@ -17,7 +17,7 @@ public interface IInput
 
     void MoveTo(Pt at);
 
-    void Button(MouseButton button, bool down, Pt at, int clicks);
+    void Button(MouseButton button, bool down, Pt at, int clicks = 1);
     void Drag(MouseButton button, Pt at);
     void Scroll(Pt at, double dx, double dy);
     void Wheel(Pt at, double dx, double dy);

@@ -1,8 +1,5 @@
 namespace DorveRia.Core.Protocol;
 
-/// <summary>One client → device event carried in a BINARY frame.</summary>
-public abstract record CarEvent;
-
 /// <summary>A pointer event (TYPE_TOUCH, §2.2). Action is the absolute ACTION_* value
 /// from MotionEvent; Finger is the pointer id (echoed back in TYPE_TOUCH.finger);
 /// X/Y are coordinates within VideoWidth × VideoHeight.</summary>

@@ -25,7 +25,7 @@ public enum KeyMods : byte
     Shift = 1,
     Ctrl = 2,
     Alt = 4,
-    Meta = 8
+    Cmd = 8
 }
 
 /// <summary>Events sent from the controller to the car.</summary>
@@ -39,27 +39,27 @@ public abstract record CarEvent
             // followed by UTF-8 text, cut to the bytes present, so 00 09 68 69 gives "hi".
             return type switch
             {
-                MessageTypes.Touch when data.Length >= 10 => new TouchEvent(
+                Wire.Touch when data.Length >= 10 => new TouchEvent(
                     (TouchAction)data[0], data[1],
                     BinaryPrimitives.ReadUInt16BigEndian(data[2..]),
                     BinaryPrimitives.ReadUInt16BigEndian(data[4..]),
                     BinaryPrimitives.ReadUInt16BigEndian(data[6..]),
                     BinaryPrimitives.ReadUInt16BigEndian(data[8..])),
-                MessageTypes.Key when data.Length >= 4 => new KeyEvent(
+                Wire.Key when data.Length >= 4 => new KeyEvent(
                     data[0] == 0, BinaryPrimitives.ReadUInt16BigEndian(data[1..]), (KeyMods)(data[3] & 0x0F)),
-                MessageTypes.Text => new TextEvent(Encoding.UTF8.GetString(data)),
-                MessageTypes.Scroll when data.Length >= 8 => new ScrollEvent(
+                Wire.Text => new TextEvent(Encoding.UTF8.GetString(data)),
+                Wire.Scroll when data.Length >= 8 => new ScrollEvent(
                     BinaryPrimitives.ReadUInt16BigEndian(data),
                     BinaryPrimitives.ReadUInt16BigEndian(data[2..]),
                     BinaryPrimitives.ReadInt16BigEndian(data[4..]),
                     BinaryPrimitives.ReadInt16BigEndian(data[6..])),
-                MessageTypes.KeyFrame => new KeyFrameRequest(),
-                MessageTypes.View when data.Length >= 6 => new ViewSizeEvent(
+                Wire.KeyFrame => new KeyFrameRequest(),
+                Wire.ViewSize when data.Length >= 6 => new ViewSizeEvent(
                     BinaryPrimitives.ReadUInt16BigEndian(data),
                     BinaryPrimitives.ReadUInt16BigEndian(data[2..]),
                     BinaryPrimitives.ReadUInt16BigEndian(data[4..])),
-                MessageTypes.Pong when data.Length >= 8 => new PongEvent(BinaryPrimitives.ReadUInt64BigEndian(data)),
-                MessageTypes.Bye => new CarByeEvent(data.Length >= 2
+                Wire.Pong when data.Length >= 8 => new PongEvent(BinaryPrimitives.ReadUInt64BigEndian(data)),
+                Wire.CarBye => new CarByeEvent(data.Length >= 2
                     ? Encoding.UTF8.GetString(data.Slice(2, Math.Min(data.Length - 2, BinaryPrimitives.ReadUInt16BigEndian(data))))
                     : string.Empty),
                 _ => null
@@ -71,24 +71,3 @@ public abstract record CarEvent
         }
     }
 }
-
-public sealed record TouchEvent(
-    TouchAction Action, int Pointer, int X, int Y, int ViewWidth, int ViewHeight) : CarEvent;
-
-public sealed record KeyEvent(bool Down, ushort KeyCode, KeyMods Mods) : CarEvent;
-
-public sealed record TextEvent(string Text) : CarEvent;
-
-/// <summary>
-/// X and Y are unsigned 16-bit values on the wire. The deltas are signed, so scrolling can go in
-/// either direction.
-/// </summary>
-public sealed record ScrollEvent(int X, int Y, int DeltaX, int DeltaY) : CarEvent;
-
-public sealed record KeyFrameRequest : CarEvent;
-
-public sealed record ViewSizeEvent(int Width, int Height, int Scale) : CarEvent;
-
-public sealed record PongEvent(ulong Ms) : CarEvent;
-
-public sealed record CarByeEvent(string Reason) : CarEvent;

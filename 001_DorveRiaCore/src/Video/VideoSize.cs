@@ -11,7 +11,7 @@ public static class VideoSize
     public const int MaxHeight = 1080;
 
     /// <summary>Fit the source inside the requested box without upscaling, rounded down to multiples of 8.</summary>
-    public static (int W, int H) Fit(int sourceWidth, int sourceHeight, int areaWidth, int areaHeight)
+    public static (int Width, int Height) Fit(int sourceWidth, int sourceHeight, int areaWidth, int areaHeight)
     {
         // A floor of 16 keeps the scale divisions finite when a size is zero or negative.
         sourceWidth = Math.Max(sourceWidth, 16);

@@ -9,7 +9,7 @@ namespace DorveRia.Core.Video;
 /// <summary>
 /// How far the screen capture has come.
 /// </summary>
-public enum CaptureState { Off, Starting, Running, NotAllowed, Failed }
+public enum CaptureState { Off, Starting, Running, NotAllowed, Failed, Idle = Off, Capturing = Running, NoPermission = NotAllowed, TurnedOff = NotAllowed, Unsupported = Failed }
 
 /// <summary>Captures the screen and hands out encoded pictures and sound.</summary>
 public interface IScreenCapture : IDisposable
@@ -17,7 +17,7 @@ public interface IScreenCapture : IDisposable
     CaptureState State { get; }
     string? Problem { get; }
     /// <summary>The size in pixels and the display being captured, if any.</summary>
-    (int pixelWidth, int pixelHeight, DisplayInfo display)? Current { get; }
+    (int width, int height, DisplayInfo display)? Current { get; }
     IReadOnlyList<DisplayInfo> Displays();
     void Start(CaptureRequest request);
     void Stop();

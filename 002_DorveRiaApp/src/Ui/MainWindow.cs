@@ -294,8 +294,8 @@ sealed class MainWindow : Window
         {
             _stats.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 Lang.T("{0}×{1} · {2:0} кадров/с · {3:0.0} Мбит/с · отклик {4}"),
-                stats.Width, stats.Height, stats.Fps, stats.Mbps,
-                stats.Rtt >= 0 ? Lang.F("{0} мс", stats.Rtt) : "—");
+                stats.Width, stats.Height, stats.Fps, stats.VideoMbps,
+                stats.RttMs >= 0 ? Lang.F("{0} мс", stats.RttMs) : "—");
             if (stats.Dropped > 0) _stats.Text += " · " + Lang.F("пропущено {0}", stats.Dropped);
             _stats.IsVisible = true;
         }
@@ -407,7 +407,7 @@ sealed class MainWindow : Window
         report.AppendLine(System.FormattableString.Invariant($"DorveRia {"1.0"} for Mac, {System.Runtime.InteropServices.RuntimeInformation.OSDescription} ({System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture})"));
         report.AppendLine(System.FormattableString.Invariant($"state: {_mirror.State}: {_mirror.Detail}"));
         var s = _mirror.Stats;
-        report.AppendLine(System.FormattableString.Invariant($"picture: {s.Width}x{s.Height}, {s.Fps:0} fps, {s.Mbps:0.0} Mbit/s, rtt {s.Rtt} ms, dropped {s.Dropped}"));
+        report.AppendLine(System.FormattableString.Invariant($"picture: {s.Width}x{s.Height}, {s.Fps:0} fps, {s.VideoMbps:0.0} Mbit/s, rtt {s.RttMs} ms, dropped {s.Dropped}"));
         report.AppendLine(System.FormattableString.Invariant($"capture: {_parts.Capture.State} {_parts.Capture.Problem}"));
         report.AppendLine(System.FormattableString.Invariant($"permissions: screen {_parts.Platform.ScreenAllowed()}, input {_parts.Platform.InputAllowed()}, local network refused {_mirror.LocalNetworkRefused}"));
         foreach (var d in _parts.Capture.Displays())
