@@ -47,6 +47,18 @@ internal static class Gcd
         return queue;
     }
 
+    /// <summary>Runs the work on the queue later, and returns at once.</summary>
+    public static unsafe void Async(nint queue, Action work) => dispatch_async_f(queue, Handle(work), &Run);
+
+    /// <summary>Runs the work on the queue and waits for it.</summary>
+    public static unsafe void Sync(nint queue, Action work) => dispatch_sync_f(queue, Handle(work), &Run);
+
+    /// <summary>Runs the work on the queue once the given milliseconds have passed.</summary>
+    public static unsafe void After(nint queue, int milliseconds, Action work) =>
+        dispatch_after_f(dispatch_time(0, milliseconds * 1_000_000L), queue, Handle(work), &Run);
+
+    private static nint Handle(Action work) => GCHandle.ToIntPtr(GCHandle.Alloc(work));
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static void Run(nint context)
     {

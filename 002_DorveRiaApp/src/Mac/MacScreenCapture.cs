@@ -1002,6 +1002,35 @@ internal sealed partial class MacScreenCapture : IScreenCapture, IDisposable
     }
 
     /// <summary>
+    /// Must run on the frame queue. Replaces the encoder with a real-time H.264 one of the given
+    /// size, with no reordered frames and a key frame at least every two seconds; returns the
+    /// problem when VideoToolbox refuses, or null.
+    /// </summary>
+    private unsafe string? MakeEncoder(int width, int height, int fps, int bitrate)
+    {
+        DropEncoder();
+        var specification = ObjC.Dictionary((_kHardware, _kTrue));
+        nint session;
+        var failure = VTCompressionSessionCreate(nint.Zero, width, height, H264Codec, specification, nint.Zero, nint.Zero, &EncoderOutput, nint.Zero, &session);
+        if (failure != 0 || session == nint.Zero)
+            return Lang.F("Кодировщик H.264 не создан (ошибка {0}).", failure);
+        _encoder = session;
+        _saidEncoderError = false;
+        SetProperty(_kRealTime, _kTrue, "real time");
+        SetProperty(_kProfile, _kMainAuto, "the profile");
+        SetProperty(_kReorder, _kFalse, "no reordering");
+        SetProperty(_kFrameRate, ObjC.Number(fps), "the frame rate");
+        SetProperty(_kMaxKey, ObjC.Number(fps * 2), "the key frame interval");
+        SetProperty(_kMaxKeyDuration, ObjC.Number(2), "the key frame duration");
+        _bitrate = bitrate;
+        ApplyBitrate();
+        failure = VTCompressionSessionPrepareToEncodeFrames(_encoder);
+        if (failure != 0)
+            Say($"the encoder did not prepare (error {failure})");
+        return null;
+    }
+
+    /// <summary>
     /// Must run on the frame queue. Pending frames are flushed, so their output callbacks run
     /// before the session is invalidated and released, and the held picture is let go.
     /// </summary>

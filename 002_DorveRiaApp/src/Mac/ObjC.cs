@@ -505,6 +505,18 @@ internal static class ObjC
         }
     }
 
+    /// <summary>An NSDictionary of the keys and values I was given.</summary>
+    public static unsafe nint Dictionary(params (nint Key, nint Value)[] pairs)
+    {
+        nint[] keys = new nint[Math.Max(pairs.Length, 1)];
+        nint[] values = new nint[keys.Length];
+        for (int i = 0; i < pairs.Length; i++) (keys[i], values[i]) = pairs[i];
+        fixed (nint* k = keys, v = values)
+        {
+            return SendObjectsAndKeys(Class("NSDictionary"), Sel("dictionaryWithObjects:forKeys:count:"), v, k, (nuint)pairs.Length);
+        }
+    }
+
     public static int Count(nint nsArray)
     {
         // Zero counts as an empty array.
@@ -632,6 +644,13 @@ internal static class ObjC
     }
 
     // -- last resort --------------------------------------------------------
+
+    /// <summary>Sends uncaught Objective-C exceptions to the log before the process goes.</summary>
+    public static unsafe void LogUncaughtExceptions(Action<string> log)
+    {
+        _log = log;
+        NSSetUncaughtExceptionHandler(&OnUncaught);
+    }
 
     /// <summary>
     /// The last resort handler for uncaught Objective-C exceptions: logs the
