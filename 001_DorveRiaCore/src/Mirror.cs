@@ -303,7 +303,9 @@ public sealed class Mirror : IAsyncDisposable
                 // A car first: one at startup, so that showing the last used car is quick even before the
                 // whole network has been looked over.
                 IPEndPoint? target = chosen;
-                string? targetId = null;
+                // A chosen endpoint that is the remembered car, as a reconnect is, keeps its id, so
+                // its token goes with the hello.
+                string? targetId = chosen is not null && chosen.ToString() == _settings.LastCar.Item2 ? _settings.LastCar.Item1 : null;
                 if (target is null && !triedLastDirectly)
                 {
                     triedLastDirectly = true;
@@ -377,8 +379,8 @@ public sealed class Mirror : IAsyncDisposable
     {
         Set(MirrorState.Connecting, Lang.F("Подключаюсь к {0}…", target.Address));
 
-        // Without an id, as for a typed address or any retry through _chosen, the hello carries an
-        // empty token.
+        // Without an id, as for a typed address or another car chosen, the hello carries an empty
+        // token.
         var token = carId is null ? string.Empty : _settings.TokenFor(carId);
         var result = await DorveRia.Core.Link.CarLink.ConnectAsync(target, _me, token, AskCodeAsync, _log, cancel, 4000).ConfigureAwait(false);
         _log($"[link ] {target}: {result.Result} ({result.Detail})");
@@ -413,7 +415,7 @@ public sealed class Mirror : IAsyncDisposable
                 {
                     // The car no longer knows this Mac. Ask again, from the start.
                     _settings.ForgetToken(carId);
-                    // The retry through _chosen has no id, so the next hello sends no token and
+                    // The token is forgotten, so the retry through _chosen sends none and
                     // the car asks for a code.
                     lock (_gate) if (_chosen is null) _chosen = target;
                     Set(MirrorState.Connecting, Lang.T("Магнитола не узнала этот Mac. Она покажет код."));

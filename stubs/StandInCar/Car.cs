@@ -138,7 +138,7 @@ public sealed class Car : IDisposable
                 try { await SessionAsync(client, cancel); }
                 catch (Exception ex) when (ex is IOException or SocketException or ObjectDisposedException or EndOfStreamException)
                 {
-                    _say("the link ended: " + ex.Message);
+                    _say("the link ended: " + (ex is EndOfStreamException ? "the computer closed it" : ex.Message));
                 }
                 finally
                 {
