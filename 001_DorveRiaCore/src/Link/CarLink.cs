@@ -86,8 +86,8 @@ public sealed class CarLink : IAsyncDisposable
     public const int AudioBudgetBytes = 64_000;
 
     /// <summary>
-    /// The writer alone updates SentBytes and SentFrames, outside the lock. DroppedFrames changes
-    /// under _gate.
+    /// The writer alone updates SentBytes and SentFrames (pictures only), outside the lock.
+    /// DroppedFrames changes under _gate.
     /// </summary>
     public long SentBytes, SentFrames, DroppedFrames;
 
@@ -446,7 +446,7 @@ public sealed class CarLink : IAsyncDisposable
                 // Written outside the lock so senders never wait on the socket.
                 await _stream.WriteAsync(item.Bytes, _stop.Token).ConfigureAwait(false);
                 SentBytes += item.Bytes.Length;
-                SentFrames++;
+                if (item.Kind == Kind.Video) SentFrames++;
             }
         }
         catch (OperationCanceledException) { }
