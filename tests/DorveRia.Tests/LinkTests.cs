@@ -66,6 +66,7 @@ public class LinkTests
         await using var run = await new MirrorRun(new CarOptions { VideoFile = video }).Showing();
         await Wait.Until(() => run.Car.Car.AudioBytes > 0 && run.Mirror.Stats.Fps > 0 && run.Car.Car.VideoFrames > 30, what: "sound and stats");
         Assert.True(run.Car.Car.KeyFrames > 0);
+        Assert.InRange(run.Mirror.Stats.Fps, 1, 40);
         Assert.Equal((1152, 720), (run.Mirror.Stats.Width, run.Mirror.Stats.Height));
         var probe = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=width,height -of csv=p=0 \"{video}\"") { RedirectStandardOutput = true })!;
         Assert.Equal("1152,720", probe.StandardOutput.ReadToEnd().Trim());

@@ -201,6 +201,7 @@ public class RuleTests
         var words = new[] { "ru", "en", "ro", "uk" }.Select(l => Lang.In(l, "Показать экран на магнитоле")).ToList();
         Assert.Equal(4, words.Distinct().Count());
         Assert.Equal("Show the screen on the car", words[1]);
+        Assert.All(new[] { "en", "ro", "uk" }, l => Assert.True(Lang.Knows(l, "Язык меняется полностью после перезапуска программы.")));
         Assert.Equal(["ru", "ro", "uk", "en", "en"], new[] { "ru_RU.UTF-8", "mo", "uk-UA", "de-DE", null }.Select(Lang.FromSystem));
         Assert.Equal("uk", Lang.Pick("uk", "en-US"));
         Assert.Equal("ro", Lang.Pick("fr", "ro_RO"));
