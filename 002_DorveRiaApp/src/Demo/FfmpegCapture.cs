@@ -4,6 +4,7 @@
  * Annex B, with an access unit delimiter before each picture; a second ffmpeg makes a tone as
  * 16-bit PCM. Each Start, key-frame request or new bitrate starts the picture's ffmpeg again,
  * which is the simplest way to get a key frame or a rate at once: a new encoder begins with one.
+ * A reader whose process is no longer the running one says nothing more.
  */
 using System.ComponentModel;
 using System.Diagnostics;
@@ -21,9 +22,7 @@ internal sealed class FfmpegCapture : IScreenCapture
     private readonly object _gate = new();
     private readonly Stopwatch _clock = Stopwatch.StartNew();
     private CaptureRequest? _request;
-    private Process? _picture, _tone;
-    /// <summary>Counts the starts, so that a process that was replaced says nothing more.</summary>
-    private volatile int _generation;
+    private volatile Process? _picture, _tone;
     private ulong _lastMicros;
     private volatile CaptureState _state;
     private volatile string? _problem;
@@ -43,12 +42,10 @@ internal sealed class FfmpegCapture : IScreenCapture
 
     public void Start(CaptureRequest request)
     {
-        int generation;
         lock (_gate)
         {
             End();
             _request = request;
-            generation = ++_generation;
         }
         SetState(CaptureState.Starting, null);
         var (width, height) = VideoSize.Fit(Screen.PixelWidth, Screen.PixelHeight, request.MaxWidth, request.MaxHeight);
@@ -57,9 +54,10 @@ internal sealed class FfmpegCapture : IScreenCapture
         FormatChanged?.Invoke(width, height);
         lock (_gate)
         {
-            if (generation != _generation) return;
-            if (!StartPicture(generation)) return;
-            if (request.Sound) StartTone(generation);
+            // Stopped or started again meanwhile.
+            if (!ReferenceEquals(_request, request)) return;
+            if (!StartPicture()) return;
+            if (request.Sound) StartTone();
         }
     }
 
@@ -69,7 +67,6 @@ internal sealed class FfmpegCapture : IScreenCapture
         {
             End();
             _request = null;
-            _generation++;
         }
         SetState(CaptureState.Off, null);
     }
@@ -92,39 +89,37 @@ internal sealed class FfmpegCapture : IScreenCapture
             if (request is null || _request is null || _picture is null) return;
             _request = request;
             Kill(_picture);
-            StartPicture(++_generation);
-            if (_tone is not null) StartTone(_generation);
+            StartPicture();
         }
     }
 
     /// <summary>Called under the gate.</summary>
-    private bool StartPicture(int generation)
+    private bool StartPicture()
     {
         var request = _request!;
         var (width, height, _) = Current!.Value;
         var fps = Math.Max(1, request.Fps);
         var bitrate = Math.Max(100_000, request.Bitrate);
-        var process = Run(generation, "-re -f lavfi -i testsrc2=size=" + width + "x" + height + ":rate=" + fps
+        var process = Run("-re -f lavfi -i testsrc2=size=" + width + "x" + height + ":rate=" + fps
             + " -c:v libx264 -preset ultrafast -tune zerolatency -pix_fmt yuv420p -g " + fps * 2
             + " -b:v " + bitrate + " -maxrate " + bitrate + " -bufsize " + bitrate / 2
             + " -bsf:v h264_metadata=aud=insert -f h264 -");
         if (process is null) return false;
         _picture = process;
-        new Thread(() => ReadPicture(process, generation)) { IsBackground = true, Name = "demo picture" }.Start();
+        new Thread(() => ReadPicture(process)) { IsBackground = true, Name = "demo picture" }.Start();
         return true;
     }
 
     /// <summary>Called under the gate.</summary>
-    private void StartTone(int generation)
+    private void StartTone()
     {
-        if (_tone is not null) Kill(_tone);
-        var process = Run(generation, "-re -f lavfi -i sine=frequency=440:sample_rate=" + SoundRate + " -ac " + SoundChannels + " -f s16le -");
+        var process = Run("-re -f lavfi -i sine=frequency=440:sample_rate=" + SoundRate + " -ac " + SoundChannels + " -f s16le -");
         if (process is null) return;
         _tone = process;
-        new Thread(() => ReadTone(process, generation)) { IsBackground = true, Name = "demo tone" }.Start();
+        new Thread(() => ReadTone(process)) { IsBackground = true, Name = "demo tone" }.Start();
     }
 
-    private Process? Run(int generation, string arguments)
+    private Process? Run(string arguments)
     {
         var info = new ProcessStartInfo("ffmpeg", "-hide_banner -nostdin -loglevel error " + arguments)
         {
@@ -142,7 +137,7 @@ internal sealed class FfmpegCapture : IScreenCapture
         catch (Win32Exception ex)
         {
             Say("ffmpeg could not be started: " + ex.Message);
-            Fail(generation, Lang.F("{0} не найден", "ffmpeg"));
+            SetState(CaptureState.Failed, Lang.F("{0} не найден", "ffmpeg"));
             return null;
         }
     }
@@ -151,7 +146,7 @@ internal sealed class FfmpegCapture : IScreenCapture
     /// Splits the stream into access units at each delimiter (type 9), and hands each on: its
     /// parameter sets as a configuration frame, then the picture itself.
     /// </summary>
-    private void ReadPicture(Process process, int generation)
+    private void ReadPicture(Process process)
     {
         var stream = process.StandardOutput.BaseStream;
         var buffer = new List<byte>();
@@ -166,23 +161,23 @@ internal sealed class FfmpegCapture : IScreenCapture
             for (var i = 0; i + 1 < starts.Count; i++)
             {
                 var unit = buffer.GetRange(starts[i], Trimmed(buffer, starts[i + 1]) - starts[i]).ToArray();
-                if (unit.Length > 0 && (unit[0] & 0x1F) == 9) { Hand(units, generation); continue; }
+                if (unit.Length > 0 && (unit[0] & 0x1F) == 9) { Hand(units, process); continue; }
                 units.Add(unit);
             }
             if (starts.Count > 1) buffer.RemoveRange(0, starts[^1] - 3);
         }
-        Hand(units, generation);
-        if (generation == _generation && _state != CaptureState.Off)
-            Fail(generation, "ffmpeg stopped");
+        Hand(units, process);
+        if (_picture == process && _state != CaptureState.Off)
+            SetState(CaptureState.Failed, "ffmpeg stopped");
     }
 
-    private void Hand(List<byte[]> units, int generation)
+    private void Hand(List<byte[]> units, Process process)
     {
         if (units.Count == 0) return;
         var configuration = units.Where(u => (u[0] & 0x1F) is 7 or 8).ToList();
         var picture = units.Where(u => (u[0] & 0x1F) is not (7 or 8)).ToList();
         units.Clear();
-        if (generation != _generation) return;
+        if (_picture != process) return;
         var micros = (ulong)(_clock.Elapsed.Ticks / 10);
         if (micros <= _lastMicros) micros = _lastMicros + 1;
         _lastMicros = micros;
@@ -196,16 +191,16 @@ internal sealed class FfmpegCapture : IScreenCapture
         }
     }
 
-    private void ReadTone(Process process, int generation)
+    private void ReadTone(Process process)
     {
         var stream = process.StandardOutput.BaseStream;
         // 20 ms of sound at a time.
         var chunk = new byte[SoundRate / 50 * SoundChannels * 2];
-        if (generation == _generation) SoundFormat?.Invoke(SoundRate, SoundChannels);
+        if (_tone == process) SoundFormat?.Invoke(SoundRate, SoundChannels);
         int read;
         while ((read = Read(() => stream.ReadAtLeast(chunk, chunk.Length, throwOnEndOfStream: false))) > 0)
         {
-            if (generation != _generation) break;
+            if (_tone != process) break;
             Sound?.Invoke(chunk[..read]);
         }
     }
@@ -232,11 +227,6 @@ internal sealed class FfmpegCapture : IScreenCapture
         var end = nextStart - 3;
         while (end > 0 && data[end - 1] == 0) end--;
         return end;
-    }
-
-    private void Fail(int generation, string problem)
-    {
-        if (generation == _generation) SetState(CaptureState.Failed, problem);
     }
 
     /// <summary>Called under the gate.</summary>
