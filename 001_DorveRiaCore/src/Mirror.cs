@@ -91,6 +91,11 @@ public sealed class Mirror : IAsyncDisposable
     /// </summary>
     private readonly object _gate = new();
     /// <summary>
+    /// Guards _bitrate and _lastCongestion, which the link's congestion reports and the tick
+    /// loop's climb both change.
+    /// </summary>
+    private readonly object _rateGate = new();
+    /// <summary>
     /// Starts at zero. Each Release lets one Sleep return early, and a release made while the loop
     /// is awake cuts its next sleep short.
     /// </summary>
@@ -502,15 +507,18 @@ public sealed class Mirror : IAsyncDisposable
         {
             _capture.RequestKeyFrame();
             var now = _clock.ElapsedMilliseconds;
-            // Wi-Fi that cannot keep up cures nothing by keeping the same quality and losing pictures: come
-            // down, a little at a time, and go back up when it goes quiet.
-            if (now - _lastCongestion > 1000)
+            lock (_rateGate)
             {
-                _bitrate = Math.Max(1_500_000, (int)(_bitrate * 0.7));
-                _capture.SetBitrate(_bitrate);
-                _log($"[mirror] Wi-Fi is behind: {link.DroppedFrames} pictures dropped, {_bitrate / 1000} kbit/s from now");
+                // Wi-Fi that cannot keep up cures nothing by keeping the same quality and losing pictures: come
+                // down, a little at a time, and go back up when it goes quiet.
+                if (now - _lastCongestion > 1000)
+                {
+                    _bitrate = Math.Max(1_500_000, (int)(_bitrate * 0.7));
+                    _capture.SetBitrate(_bitrate);
+                    _log($"[mirror] Wi-Fi is behind: {link.DroppedFrames} pictures dropped, {_bitrate / 1000} kbit/s from now");
+                }
+                _lastCongestion = now;
             }
-            _lastCongestion = now;
         };
         Action<int, int> formatChanged = (width, height) =>
         {
@@ -578,7 +586,7 @@ public sealed class Mirror : IAsyncDisposable
                 { lastChecked = now; StartCapture(); }
 
                 // Quiet for a while: climb back to the quality the owner chose.
-                if (_bitrate < _targetBitrate && now - _lastCongestion > 8000)
+                lock (_rateGate) if (_bitrate < _targetBitrate && now - _lastCongestion > 8000)
                 {
                     // Climbs 15% per step, capped at the target. Setting _lastCongestion four
                     // seconds back makes the next step come after four more quiet seconds instead

@@ -205,7 +205,7 @@ public sealed class Settings
     /// Removes whitespace and '=' and keeps at most 120 characters, so the id fits into a key that
     /// survives the split and trim on reading; for example, "car 1=a" becomes "car1a".
     /// </summary>
-    private static string Clean(string? id) => new(id!.Where(c => !char.IsWhiteSpace(c) && c != '=').Take(120).ToArray());
+    private static string Clean(string? id) => new((id ?? "").Where(c => !char.IsWhiteSpace(c) && c != '=').Take(120).ToArray());
 
     private string? Get(string key) { lock (_gate) return _values.TryGetValue(key, out var value) ? value : null; }
 

@@ -78,8 +78,15 @@ public static class Discovery
         {
             while (!listening.IsCancellationRequested)
             {
-                var received = await socket.ReceiveFromAsync(buffer, SocketFlags.None,
-                    new IPEndPoint(IPAddress.Any, 0), listening.Token).ConfigureAwait(false);
+                SocketReceiveFromResult received;
+                try
+                {
+                    received = await socket.ReceiveFromAsync(buffer, SocketFlags.None,
+                        new IPEndPoint(IPAddress.Any, 0), listening.Token).ConfigureAwait(false);
+                }
+                // An address that answered "unreachable" (Windows reports it on the next receive)
+                // loses only itself; the loop goes on to the other replies.
+                catch (SocketException error) when (error.SocketErrorCode == SocketError.ConnectionReset) { continue; }
                 if (received.RemoteEndPoint is not IPEndPoint source)
                     continue;
 

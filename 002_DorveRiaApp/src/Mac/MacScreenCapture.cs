@@ -396,11 +396,11 @@ internal sealed partial class MacScreenCapture : IScreenCapture, IDisposable
     private volatile Tuple<int, int, DisplayInfo>? _current2;
 
     /// <summary>
-    /// Converts the volatile tuple into a value tuple. Reading the field once per property would be
-    /// safer, but as written each item is read from the same reference checked for null.
+    /// Converts the volatile tuple into a value tuple. The field is read once, so a Stop clearing it
+    /// on the capture queue meanwhile cannot leave a null between the check and the items.
     /// </summary>
     public (int width, int height, DisplayInfo display)? Current =>
-        _current2 is null ? null : (_current2.Item1, _current2.Item2, _current2.Item3);
+        _current2 is { } current ? (current.Item1, current.Item2, current.Item3) : null;
     /// <summary>
     /// One-shot flags that keep repeated encoder failures and the missing status key from flooding
     /// the log.
