@@ -74,8 +74,8 @@ public sealed class Mirror : IAsyncDisposable
     }
 
     private readonly Settings _settings;
-    private readonly DorveRia.Core.Video.IScreenCapture _capture;
-    private readonly DorveRia.Core.Input.IInput _input;
+    private readonly IScreenCapture _capture;
+    private readonly IInput _input;
     private readonly Me _me;
     private readonly Action<string> _log;
 
@@ -130,7 +130,7 @@ public sealed class Mirror : IAsyncDisposable
     /// <summary>
     /// Non-null only while ShowAsync runs; it is cleared before the link is disposed.
     /// </summary>
-    private DorveRia.Core.Link.CarLink? _link;
+    private CarLink? _link;
     /// <summary>
     /// Used until a link supplies its own view; a ViewSizeEvent replaces it.
     /// </summary>
@@ -171,7 +171,7 @@ public sealed class Mirror : IAsyncDisposable
     /// </summary>
     private string _noticeSent = string.Empty;
 
-    public Mirror(Settings settings, DorveRia.Core.Video.IScreenCapture capture, DorveRia.Core.Input.IInput input, Me me, Action<string> log)
+    public Mirror(Settings settings, IScreenCapture capture, IInput input, Me me, Action<string> log)
     {
         _settings = settings; _capture = capture; _input = input; _me = me; _log = log;
         _gestures = new Gestures(input) { ReverseScroll = settings.ReverseScroll };
@@ -310,25 +310,25 @@ public sealed class Mirror : IAsyncDisposable
                 IPEndPoint? target = chosen;
                 // A chosen endpoint that is the remembered car, as a reconnect is, keeps its id, so
                 // its token goes with the hello.
-                string? targetId = chosen is not null && chosen.ToString() == _settings.LastCar.Item2 ? _settings.LastCar.Item1 : null;
+                string? targetId = chosen is not null && chosen.ToString() == _settings.LastCar.address ? _settings.LastCar.carId : null;
                 if (target is null && !triedLastDirectly)
                 {
                     triedLastDirectly = true;
                     var (lastId, lastAddress) = _settings.LastCar;
                     // The direct try needs AutoConnect and a remembered address that parses.
                     // Otherwise this pass falls through to the search.
-                    if (_settings.AutoConnect && Discovery.ParseAddress(lastAddress ?? string.Empty, 47840) is { } last) { target = last; targetId = lastId; }
+                    if (_settings.AutoConnect && Discovery.ParseAddress(lastAddress ?? string.Empty, Wire.TcpPort) is { } last) { target = last; targetId = lastId; }
                 }
 
                 if (target is null)
                 {
                     Set(MirrorState.Searching, Lang.T("Ищу магнитолу в сети Wi‑Fi…"));
                     var targets = new List<IPEndPoint>();
-                    // Adds the remembered car's address on port 47841 as an explicit search
+                    // Adds the remembered car's address on the UDP port as an explicit search
                     // target, alongside whatever SearchAsync asks by itself.
-                    if (Discovery.ParseAddress(_settings.LastCar.Item2 ?? string.Empty, 47840) is { } known)
-                        targets.Add(new IPEndPoint(known.Address, 47841));
-                    var result = await Discovery.SearchAsync(targets, ListenMs, _log, cancel, 47841).ConfigureAwait(false);
+                    if (Discovery.ParseAddress(_settings.LastCar.address ?? string.Empty, Wire.TcpPort) is { } known)
+                        targets.Add(new IPEndPoint(known.Address, Wire.UdpPort));
+                    var result = await Discovery.SearchAsync(targets, ListenMs, _log, cancel, Wire.UdpPort).ConfigureAwait(false);
                     // LocalNetworkRefused is true only when no request went out and at least one
                     // send was refused.
                     lock (_gate) { _found = result.Cars; _localNetworkRefused = result.Sent == 0 && result.Refused > 0; }
@@ -368,14 +368,14 @@ public sealed class Mirror : IAsyncDisposable
         // Example: cars A and B with A declined and last id B, and AutoConnect on, returns B. With
         // no last id, available has one car but cars has two, so no car is chosen automatically.
         var available = cars.Where(c => c.Id != declined).ToList();
-        var lastId = _settings.LastCar.Item1;
+        var lastId = _settings.LastCar.carId;
         var own = available.FirstOrDefault(c => c.Id == lastId);
         if (own is not null && _settings.AutoConnect) return (own.Address, own.Id);
         if (available.Count == 1 && cars.Count == 1 && _settings.AutoConnect) return (available[0].Address, available[0].Id);
 
         // Nothing on the network: try the typed address directly, in case multicast is cut off between
         // the devices.
-        if (cars.Count == 0 && Discovery.ParseAddress(_settings.ManualAddress, 47840) is { } manual) return (manual, null);
+        if (cars.Count == 0 && Discovery.ParseAddress(_settings.ManualAddress, Wire.TcpPort) is { } manual) return (manual, null);
         return (null, null);
     }
 
@@ -387,7 +387,7 @@ public sealed class Mirror : IAsyncDisposable
         // Without an id, as for a typed address or another car chosen, the hello carries an empty
         // token.
         var token = carId is null ? string.Empty : _settings.TokenFor(carId);
-        var result = await DorveRia.Core.Link.CarLink.ConnectAsync(target, _me, token, AskCodeAsync, _log, cancel, 4000).ConfigureAwait(false);
+        var result = await CarLink.ConnectAsync(target, _me, token, AskCodeAsync, _log, cancel, 4000).ConfigureAwait(false);
         _log($"[link ] {target}: {result.Result} ({result.Detail})");
         // Clears the retry flag left by AskCodeAsync, whatever the outcome.
         lock (_gate) _wrongCode = false;
@@ -485,7 +485,7 @@ public sealed class Mirror : IAsyncDisposable
     /// The connected loop: what to put on the picture, what to send, what came back in, and how to notice
     /// that any of it stopped.
     /// </summary>
-    private async Task ShowAsync(DorveRia.Core.Link.CarLink link, CancellationToken cancel)
+    private async Task ShowAsync(CarLink link, CancellationToken cancel)
     {
         var closed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Everything from here to the first tick resets per connection: view, notice, bitrate,
@@ -527,7 +527,7 @@ public sealed class Mirror : IAsyncDisposable
             lock (_inputGate)
             {
                 _videoWidth = width; _videoHeight = height;
-                _display = _capture.Current?.Item3;
+                _display = _capture.Current?.display;
                 UpdateSlop();
             }
             _log($"[mirror] picture {width}×{height} of display {_display?.Id} ({_display?.Width}×{_display?.Height} pt)");
@@ -536,13 +536,13 @@ public sealed class Mirror : IAsyncDisposable
         };
         Action<EncodedFrame> encoded = frame =>
         {
-            // Bit 0 marks a key frame and bit 1 marks configuration data; a key frame carrying
-            // configuration gives 3.
-            byte flags = (byte)((frame.Key ? 1 : 0) | (frame.Config ? 2 : 0));
+            // FlagKey marks a key frame and FlagConfig marks configuration data; a key frame
+            // carrying configuration gives 3.
+            byte flags = (byte)((frame.Key ? Wire.FlagKey : 0) | (frame.Config ? Wire.FlagConfig : 0));
             link.SendVideo(Wire.VideoFrame(flags, frame.Micros, frame.AnnexB), frame.Key, frame.Config);
         };
         Action<int, int> soundFormat = (rate, channels) => link.SendControl(Wire.AudioFormatFrame(rate, channels));
-        Action<byte[]> sound = pcm => link.SendAudio(Wire.Frame(4, pcm));
+        Action<byte[]> sound = pcm => link.SendAudio(Wire.Frame(Wire.Audio, pcm));
 
         // All handlers are attached before link.Start and StartCapture, so the earliest events are
         // not missed.
@@ -633,7 +633,7 @@ public sealed class Mirror : IAsyncDisposable
     }
 
     /// <summary>Say once a second what the person can most usefully know: how it goes, and what is missing.</summary>
-    private void Look(DorveRia.Core.Link.CarLink link, long now)
+    private void Look(CarLink link, long now)
     {
         long frames = Interlocked.Read(ref link.SentFrames);
         long bytes = Interlocked.Read(ref link.SentBytes);
@@ -658,9 +658,9 @@ public sealed class Mirror : IAsyncDisposable
 
         if (notice != _noticeSent)
         {
-            // Sent only when the text changes. The first argument is 1 with text and 0 to clear
-            // the notice.
-            link.SendControl(Wire.NoticeFrame((byte)(notice.Length > 0 ? 1 : 0), notice));
+            // Sent only when the text changes. The kind is NoticeAction with text and NoticeInfo to
+            // clear the notice.
+            link.SendControl(Wire.NoticeFrame(notice.Length > 0 ? Wire.NoticeAction : Wire.NoticeInfo, notice));
             _noticeSent = notice;
             if (notice.Length > 0) _log("[mirror] told the car: " + notice);
         }
