@@ -13,10 +13,7 @@ namespace DorveRia.Core.Protocol;
 
 /// <summary>
 /// Constants and byte builders for the car link, so the sender and the
-/// receiver cannot quietly come out of step. The codec-specific work - H.264
-/// for video, Opus for audio - is Mac-side and arrives with those rungs; this
-/// rung decides the actual picture. Until then the test pattern is PCM, which
-/// the receiver plays as is.
+/// receiver cannot quietly come out of step.
 /// </summary>
 public static class Wire
 {
@@ -92,10 +89,10 @@ public static class Wire
     /// </summary>
     public const byte CarBye = 72;
 
-    /// <summary>The key is unusual enough to name.</summary>
+    /// <summary>The picture is a key frame.</summary>
     public const byte FlagKey = 1 << 0;
 
-    /// <summary>The key is the settings button.</summary>
+    /// <summary>The picture carries the decoder's configuration.</summary>
     public const byte FlagConfig = 1 << 1;
 
     /// <summary>H.264.</summary>
@@ -267,7 +264,7 @@ public static class Wire
             var idLength = packet[i++];
             var id = Encoding.UTF8.GetString(packet.Slice(i, idLength));
             // A port of zero counts as no answer at all.
-            return port == 0 ? null : ((int, string, string)?)(port, name, id);
+            return port == 0 ? null : (port, name, id);
         }
         catch (ArgumentOutOfRangeException)
         {
@@ -308,7 +305,6 @@ public static class Wire
         Pin.CopyTo(outBytes.AsSpan(i, Pin.Length));
         i += Pin.Length;
         body.CopyTo(outBytes.AsSpan(i));
-        i += body.Length;
         return outBytes;
     }
 }
