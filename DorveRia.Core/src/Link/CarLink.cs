@@ -390,7 +390,7 @@ public sealed class CarLink : IAsyncDisposable
                 await StreamReading.ReadExactlyAsync(_stream, head, _stop.Token).ConfigureAwait(false);
                 var length = BinaryPrimitives.ReadUInt32BigEndian(head.AsSpan(1));
                 // Lengths over 1 MiB close the link before any buffer is allocated.
-                if (length > 1024 * 1024) { Close($"the car sent a frame of {length} bytes"); return; }
+                if (length > Wire.MaxIncoming) { Close($"the car sent a frame of {length} bytes"); return; }
                 var data = new byte[(int)length];
                 await StreamReading.ReadExactlyAsync(_stream, data, _stop.Token).ConfigureAwait(false);
                 // Updated for every complete frame, even ones that Parse later skips.

@@ -28,7 +28,7 @@ public static class Discovery
     /// last error.
     /// </summary>
     public static async Task<SearchResult> SearchAsync(IEnumerable<IPEndPoint> also, int listenMs,
-        Action<string> log, CancellationToken cancel, int port = 47841)
+        Action<string> log, CancellationToken cancel, int port = Wire.UdpPort)
     {
         // Keyed by FoundCar.Id with ordinal comparison, so ids that differ only in case are kept
         // as separate cars.
@@ -95,14 +95,14 @@ public static class Discovery
                 if (answer == null)
                     continue;
 
-                // The answer's pid becomes the port of the car's endpoint, with the sender's
-                // address. An empty hostUser falls back to the sender address as the id, and a
-                // blank name falls back to "DorveRia".
-                var (pid, name, hostUser) = answer.Value;
+                // The answer's port becomes the port of the car's endpoint, with the sender's
+                // address. An empty id falls back to the sender address, and a blank name falls
+                // back to "DorveRia".
+                var (carPort, name, id) = answer.Value;
                 var found = new FoundCar(
-                    string.IsNullOrEmpty(hostUser) ? source.Address.ToString() : hostUser,
+                    string.IsNullOrEmpty(id) ? source.Address.ToString() : id,
                     string.IsNullOrWhiteSpace(name) ? "DorveRia" : name,
-                    new IPEndPoint(source.Address, pid));
+                    new IPEndPoint(source.Address, carPort));
 
                 // The same car can answer through two routes; a loopback answer is replaced by
                 // another one and the car is not listed twice.
@@ -125,7 +125,7 @@ public static class Discovery
     }
 
     /// <summary>Where to knock: the broadcast, every LAN’s broadcast and first address, the gateways, then extra targets from the environment.</summary>
-    public static List<IPEndPoint> Targets(int port = 47841)
+    public static List<IPEndPoint> Targets(int port = Wire.UdpPort)
     {
         var found = new List<IPAddress> { IPAddress.Broadcast };
         try
