@@ -29,8 +29,8 @@ public static class AppPaths
                 FolderName));
 
     public static string Logs { get; } = Make(
-        Environment.GetEnvironmentVariable("GALVINEX_DATA_DIR") is { Length: > 0 } toEnvironment
-            ? toEnvironment
+        Environment.GetEnvironmentVariable("GALVINEX_DATA_DIR") is { Length: > 0 } fromEnvironment
+            ? fromEnvironment
             : OperatingSystem.IsMacOS()
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     "Library", "Logs", FolderName)

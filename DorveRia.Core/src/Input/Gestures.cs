@@ -430,7 +430,7 @@ public sealed class Gestures
         _samples.Enqueue((now, at));
         // Samples older than twice VelocityWindowMs are dropped, but at least two are kept so
         // StartFling always has a pair to filter.
-        while (_samples.Count > 2 && now - _samples.Peek().Item1 > VelocityWindowMs * 2)
+        while (_samples.Count > 2 && now - _samples.Peek().At > VelocityWindowMs * 2)
             _samples.Dequeue();
     }
 
@@ -445,7 +445,7 @@ public sealed class Gestures
         if (_samples.Count < 2)
             return;
 
-        var recent = _samples.Where(sample => now - sample.Item1 <= VelocityWindowMs).ToList();
+        var recent = _samples.Where(sample => now - sample.At <= VelocityWindowMs).ToList();
         _samples.Clear();
         if (recent.Count < 2)
             return;
