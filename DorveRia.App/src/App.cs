@@ -10,6 +10,7 @@ using DorveRia.Core;
 using DorveRia.Core.App;
 using DorveRia.Core.Input;
 using DorveRia.Core.Link;
+using DorveRia.Core.Protocol;
 using DorveRia.Core.Video;
 using DorveRia.Platform;
 
@@ -250,7 +251,7 @@ internal sealed class App : Application
         // For the wrapped capture, this subscribes straight to the inner capture's Log event.
         capture.Log += log.Write;
 
-        Me me = new(platform.ComputerName(), settings.ComputerId, 2);
+        Me me = new(platform.ComputerName(), settings.ComputerId, Wire.SystemMac);
         log.Write($"[start] this computer is \"{me.ComputerName}\" ({me.ComputerId}) for the car");
 
         Mirror mirror = new(settings, capture, input, me, log.Write);
@@ -342,7 +343,7 @@ internal static class Headless
         mirror.Start();
         // Blocks the calling thread for the whole run while the mirror works through its events.
         Thread.Sleep(TimeSpan.FromSeconds(seconds));
-        (double fps, double kbps, int rtt, long dropped, int w, int h) = mirror.Stats;
+        (double fps, double mbps, int rtt, long dropped, int w, int h) = mirror.Stats;
         log.Write($"[test ] end: state {mirror.State}, {w}x{h}, dropped {dropped}, rtt {rtt}");
         // The result of the 4-second wait is not checked; the capture is disposed next either way.
         Task.Run(async () => await mirror.DisposeAsync()).Wait(TimeSpan.FromSeconds(4));

@@ -15,6 +15,7 @@ using DorveRia.Platform;
 using CoreApp = DorveRia.Core.App;
 using DorveRia.Core;
 using DorveRia.Core.Link;
+using DorveRia.Core.Protocol;
 using DorveRia.Core.Video;
 
 namespace DorveRia.App.Ui;
@@ -209,7 +210,7 @@ sealed class MainWindow : Window
         buttons.Children.Add(Spaced(Widgets.Button(Lang.T("Журнал"), () => _parts.Platform.Reveal(CoreApp.AppPaths.LogFile))));
         buttons.Children.Add(Spaced(Widgets.Button(Lang.T("Скопировать отчёт"), CopyReport)));
         footer.Children.Add(buttons);
-        footer.Children.Add(Widgets.Text(Lang.F("DorveRia {0} для Mac", "1.0"), 12, Look.Muted));
+        footer.Children.Add(Widgets.Text(Lang.F("DorveRia {0} для Mac", Program.Version), 12, Look.Muted));
 
         var scroll = new ScrollViewer
         {
@@ -222,7 +223,7 @@ sealed class MainWindow : Window
         };
         Content = scroll;
 
-        _timer = new DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(400) };
+        _timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(400) };
         _timer.Tick += (_, _) => Refresh();
         _mirror.Changed += () => Dispatcher.UIThread.Post(Refresh);
 
@@ -260,8 +261,8 @@ sealed class MainWindow : Window
             case "cars":  state = MirrorState.Searching; detail = Lang.T("Найдено несколько магнитол: выберите свою.");
                 cars = new[]
                 {
-                    new FoundCar("a", "BYD Yuan Plus", new System.Net.IPEndPoint(System.Net.IPAddress.Parse("192.168.43.17"), 47840)),
-                    new FoundCar("b", "DorveRia",   new System.Net.IPEndPoint(System.Net.IPAddress.Parse("192.168.43.52"), 47840)),
+                    new FoundCar("a", "BYD Yuan Plus", new System.Net.IPEndPoint(System.Net.IPAddress.Parse("192.168.43.17"), Wire.TcpPort)),
+                    new FoundCar("b", "DorveRia",   new System.Net.IPEndPoint(System.Net.IPAddress.Parse("192.168.43.52"), Wire.TcpPort)),
                 };
                 break;
             case "noperm": state = MirrorState.Searching; detail = Lang.T("Ищу магнитолу в сети Wi‑Fi…");
@@ -366,7 +367,7 @@ sealed class MainWindow : Window
             // 0 means "the main display" and follows whichever display is main.
             var item = new ComboBoxItem
             {
-                Content = System.FormattableString.Invariant($"{d.Name} ({d.Width:0}×{d.Height:0})"),
+                Content = FormattableString.Invariant($"{d.Name} ({d.Width:0}×{d.Height:0})"),
                 Tag = d.Main && chosen == 0 ? 0u : d.Id,
             };
             _display.Items.Add(item);
@@ -392,7 +393,7 @@ sealed class MainWindow : Window
     {
         var text = (_address.Text ?? string.Empty).Trim();
         _parts.Settings.ManualAddress = text;
-        var endpoint = Discovery.ParseAddress(text, 47840);
+        var endpoint = Discovery.ParseAddress(text, Wire.TcpPort);
         if (endpoint != null) _mirror.ConnectTo(endpoint); else if (text.Length > 0) _address.Text = string.Empty;
     }
 
@@ -404,14 +405,14 @@ sealed class MainWindow : Window
     void CopyReport()
     {
         var report = new System.Text.StringBuilder();
-        report.AppendLine(System.FormattableString.Invariant($"DorveRia {"1.0"} for Mac, {System.Runtime.InteropServices.RuntimeInformation.OSDescription} ({System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture})"));
-        report.AppendLine(System.FormattableString.Invariant($"state: {_mirror.State}: {_mirror.Detail}"));
+        report.AppendLine(FormattableString.Invariant($"DorveRia {Program.Version} for Mac, {System.Runtime.InteropServices.RuntimeInformation.OSDescription} ({System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture})"));
+        report.AppendLine(FormattableString.Invariant($"state: {_mirror.State}: {_mirror.Detail}"));
         var s = _mirror.Stats;
-        report.AppendLine(System.FormattableString.Invariant($"picture: {s.Width}x{s.Height}, {s.Fps:0} fps, {s.VideoMbps:0.0} Mbit/s, rtt {s.RttMs} ms, dropped {s.Dropped}"));
-        report.AppendLine(System.FormattableString.Invariant($"capture: {_parts.Capture.State} {_parts.Capture.Problem}"));
-        report.AppendLine(System.FormattableString.Invariant($"permissions: screen {_parts.Platform.ScreenAllowed()}, input {_parts.Platform.InputAllowed()}, local network refused {_mirror.LocalNetworkRefused}"));
+        report.AppendLine(FormattableString.Invariant($"picture: {s.Width}x{s.Height}, {s.Fps:0} fps, {s.VideoMbps:0.0} Mbit/s, rtt {s.RttMs} ms, dropped {s.Dropped}"));
+        report.AppendLine(FormattableString.Invariant($"capture: {_parts.Capture.State} {_parts.Capture.Problem}"));
+        report.AppendLine(FormattableString.Invariant($"permissions: screen {_parts.Platform.ScreenAllowed()}, input {_parts.Platform.InputAllowed()}, local network refused {_mirror.LocalNetworkRefused}"));
         foreach (var d in _parts.Capture.Displays())
-            report.AppendLine(System.FormattableString.Invariant($"display {d.Id}: {d.Width}x{d.Height} pt at {d.X},{d.Y}, {d.PixelWidth}x{d.PixelHeight} px{(d.Main ? ", main" : string.Empty)}"));
+            report.AppendLine(FormattableString.Invariant($"display {d.Id}: {d.Width}x{d.Height} pt at {d.X},{d.Y}, {d.PixelWidth}x{d.PixelHeight} px{(d.Main ? ", main" : string.Empty)}"));
         report.AppendLine("---");
         foreach (var line in _parts.Log.Recent().TakeLast(150)) report.AppendLine(line);
         var clipboard = Clipboard;
@@ -422,10 +423,10 @@ sealed class MainWindow : Window
     {
         try
         {
-            using var stream = AssetLoader.Open(new System.Uri("avares://DorveRia/Assets/icon-128.png"));
+            using var stream = AssetLoader.Open(new Uri("avares://DorveRia/Assets/icon-128.png"));
             return new Image { Source = new Bitmap(stream), Width = 52, Height = 52 };
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return new Border { Width = 52, Height = 52, CornerRadius = new CornerRadius(12), Background = Look.Accent };
         }
@@ -453,9 +454,9 @@ sealed class MainWindow : Window
         return control;
     }
 
-    static CheckBox Check(string text, bool on, System.Action<bool> changed)
+    static CheckBox Check(string text, bool on, Action<bool> changed)
     {
-        var box = new CheckBox { Content = new TextBlock { Text = text, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 13, Foreground = Look.Text }, IsChecked = on, Focusable = false };
+        var box = new CheckBox { Content = new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, FontSize = 13, Foreground = Look.Text }, IsChecked = on, Focusable = false };
         box.IsCheckedChanged += (_, _) => changed(box.IsChecked == true);
         return box;
     }
