@@ -393,14 +393,14 @@ internal sealed partial class MacScreenCapture : IScreenCapture, IDisposable
     public string? Problem => _problem;
 
     /// <summary>Размер и дисплей текущей записи; null, пока ничто не пишется.</summary>
-    private volatile Tuple<int, int, DisplayInfo>? _current2;
+    private volatile Tuple<int, int, DisplayInfo>? _recording;
 
     /// <summary>
     /// Converts the volatile tuple into a value tuple. The field is read once, so a Stop clearing it
     /// on the capture queue meanwhile cannot leave a null between the check and the items.
     /// </summary>
     public (int width, int height, DisplayInfo display)? Current =>
-        _current2 is { } current ? (current.Item1, current.Item2, current.Item3) : null;
+        _recording is { } current ? (current.Item1, current.Item2, current.Item3) : null;
     /// <summary>
     /// One-shot flags that keep repeated encoder failures and the missing status key from flooding
     /// the log.
@@ -729,7 +729,7 @@ internal sealed partial class MacScreenCapture : IScreenCapture, IDisposable
 
         // Current and FormatChanged are published before the stream starts, so listeners know the
         // size before the first encoded frame.
-        _current2 = Tuple.Create(width, height, info);
+        _recording = Tuple.Create(width, height, info);
         FormatChanged?.Invoke(width, height);
 
         var filter = ObjC.Send(
@@ -857,7 +857,7 @@ internal sealed partial class MacScreenCapture : IScreenCapture, IDisposable
         // The encoder lives on the frame queue, so it is dropped there synchronously before
         // Current is cleared.
         Gcd.Sync(_frameQueue, DropEncoder);
-        _current2 = null;
+        _recording = null;
     }
 
     /// <summary>Выдача экрана и звука одного объекта — два разных вызова обратного вызова.</summary>
