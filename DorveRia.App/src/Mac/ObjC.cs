@@ -367,11 +367,11 @@ internal static class ObjC
             {
                 // With a protocol of "A, B" this runs for "A" and then for "B". A null or blank
                 // list adds no protocol.
-                nint protocolX = objc_getProtocol(one);
+                nint found = objc_getProtocol(one);
 
-                if (protocolX != nint.Zero)
+                if (found != nint.Zero)
                 {
-                    class_addProtocol(cls, protocolX);
+                    class_addProtocol(cls, found);
                 }
             }
             catch (EntryPointNotFoundException)
