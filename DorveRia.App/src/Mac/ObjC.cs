@@ -112,7 +112,7 @@ internal static class ObjC
     public static extern void SendVoidSize(nint self, nint sel, nuint value);
 
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
-    public static extern void SendVoidInt(nint self, nint sel, nint value);  // NSInteger is nint everywhere (#5)
+    public static extern void SendVoidInt(nint self, nint sel, nint value);  // NSInteger is nint everywhere
 
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
     public static extern void SendVoidUInt32(nint self, nint sel, uint value);
@@ -127,7 +127,7 @@ internal static class ObjC
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
     public static extern unsafe byte SendAddOutput(nint self, nint sel, nint output, nint type, nint queue, nint* error);
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
-    public static extern nint SendActivity(nint self, nint sel, ulong options, nint reason);  // NSActivityOptions is NSUInteger (#6)
+    public static extern nint SendActivity(nint self, nint sel, ulong options, nint reason);  // NSActivityOptions is NSUInteger
 
     [DllImport(LibObjC, EntryPoint = "objc_msgSend")]
     public static extern uint SendUInt32Result(nint self, nint sel);
