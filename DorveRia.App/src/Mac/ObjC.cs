@@ -437,7 +437,7 @@ internal static class ObjC
 
         nint utf8 = Send(nsString, Sel("UTF8String"));
         // PtrToStringUTF8 copies into a managed string, so the result outlives the NSString.
-        return utf8 == nint.Zero ? null : System.Runtime.InteropServices.Marshal.PtrToStringUTF8(utf8);
+        return utf8 == nint.Zero ? null : Marshal.PtrToStringUTF8(utf8);
     }
 
     public static string Describe(nint value)
