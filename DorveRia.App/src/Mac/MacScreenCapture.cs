@@ -229,20 +229,20 @@ internal sealed partial class MacScreenCapture : IScreenCapture, IDisposable
     /// The CoreFoundation calls below are used only by FrameStatus, to read the status number from
     /// the first attachment dictionary.
     /// </summary>
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    [DllImport(ObjC.CoreFoundation)]
     private static extern nint CFArrayGetCount(nint array);
 
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    [DllImport(ObjC.CoreFoundation)]
     private static extern nint CFArrayGetValueAtIndex(nint array, nint index);
 
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    [DllImport(ObjC.CoreFoundation)]
     private static extern nint CFDictionaryGetValue(nint dictionary, nint key);
 
     /// <summary>
     /// Returns 0 when the number cannot be converted to the requested type. FrameStatus then treats
     /// the frame as complete.
     /// </summary>
-    [DllImport("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation")]
+    [DllImport(ObjC.CoreFoundation)]
     private static extern unsafe byte CFNumberGetValue(nint number, nint type, long* value);
 
     /// <summary>
@@ -1340,8 +1340,8 @@ internal sealed partial class MacScreenCapture : IScreenCapture, IDisposable
     {
         if (_kRealTime != nint.Zero)
             return;
-        _kTrue = ReadPointer("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", "kCFBooleanTrue");
-        _kFalse = ReadPointer("/System/Library/Frameworks/CoreFoundation.framework/CoreFoundation", "kCFBooleanFalse");
+        _kTrue = ReadPointer(ObjC.CoreFoundation, "kCFBooleanTrue");
+        _kFalse = ReadPointer(ObjC.CoreFoundation, "kCFBooleanFalse");
         _kRealTime = ObjC.Constant("VideoToolbox", "kVTCompressionPropertyKey_RealTime", "RealTime");
         _kProfile = ObjC.Constant("VideoToolbox", "kVTCompressionPropertyKey_ProfileLevel", "ProfileLevel");
         _kMainAuto = ObjC.Constant("VideoToolbox", "kVTProfileLevel_H264_Main_AutoLevel", "H264_Main_AutoLevel");
